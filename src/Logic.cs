@@ -241,7 +241,7 @@ namespace LormeRa {
             // Uses the same canonical and noindex exclusions as Dup, ordered by depth and then
             // URL. Every entry gets the same lastmod, taken from now.
             foreach (var p in pages.Where(p => p.Internal && p.Status == 200 && p.IsHtml && !p.NoIndex && (p.Canonical.Length == 0 || p.Canonical == p.Url)).OrderBy(p => p.Depth).ThenBy(p => p.Url, StringComparer.Ordinal))
-                sb.Append("  <url><loc>").Append(WebUtility.HtmlEncode(p.Url)).Append("</loc><lastmod>").Append(now.ToString("yyyy-MM-dd")).Append("</lastmod></url>\n");
+                sb.Append("  <url><loc>").Append(WebUtility.HtmlEncode(p.Url)).Append("</loc><lastmod>").Append(now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)).Append("</lastmod></url>\n");
             return sb.Append("</urlset>\n").ToString();
         }
 
