@@ -46,7 +46,7 @@ namespace LormeRa
         static Crawler()
         {
             // TLS 1.2 と 1.3 を 使う。
-            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
             // Caps concurrent connections per host for every request this process makes.
             ServicePointManager.DefaultConnectionLimit = 8;
@@ -65,7 +65,7 @@ namespace LormeRa
                     // Runs after o is set, so the configured timeout applies. Passing no page
                     // means nothing is recorded for robots.txt itself.
                     Fetch(u.GetLeftPart(UriPartial.Authority) + "/robots.txt", true, out rc, out rb, null);
-                    if (rc == 200) Robots = LormeRa.Robots.Parse(rb, "LormeRa/1.0 (+https://crawler-tool.example/tools/site-crawl/)");
+                    if (rc == 200) Robots = LormeRa.Robots.Parse(rb, Logic.AGENT);
                 }
                 catch { }
                 // A Crawl-delay can only raise the delay, and never above 10 seconds. For example,
@@ -217,7 +217,7 @@ namespace LormeRa
                 req.Method = get ? "GET" : "HEAD";
                 // Each redirect hop is recorded as its own page, with its own status and Location.
                 req.AllowAutoRedirect = false;
-                req.UserAgent = "LormeRa/1.0 (+https://crawler-tool.example/tools/site-crawl/)";
+                req.UserAgent = Logic.AGENT;
                 // Before Run sets o, a 15000 ms default applies.
                 req.Timeout = req.ReadWriteTimeout = o != null ? o.Timeout : 15000;
                 req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
