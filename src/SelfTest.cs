@@ -10,9 +10,7 @@ using System.Threading;
 namespace LormeRa {
     // 決まりの点検と疑似サーバの巡回
     internal static class SelfTest {
-        private const string Ua = "LormeRa/1.0 (+https://crawler.example/tools/site-crawl/)";
-
-        public static int Logic_(Action<bool, string> ok) {
+        public static int CheckRules(Action<bool, string> ok) {
             ok(Logic.Abs("https://a.jp/x/y.html", "../z.html#top") == "https://a.jp/z.html", "相対 ../ と # を外す");
             ok(Logic.Abs("https://a.jp/x/", "mailto:a@b") == null && Logic.Abs("https://a.jp/", "javascript:void(0)") == null && Logic.Abs("https://a.jp/", "#top") == null, "mailto・js・# は外す");
             ok(Logic.Abs("https://a.jp/", "//cdn.b.jp/i.png") == "https://cdn.b.jp/i.png", "// で始まる");
@@ -22,18 +20,18 @@ namespace LormeRa {
             ok(Logic.StartUrl("a.jp") == "https://a.jp/" && Logic.StartUrl("http://A.jp/top") == "http://a.jp/top" && Logic.StartUrl("abc") == null && Logic.StartUrl("") == null, "始めの URL");
 
             // robots.txt
-            var r = Robots.Parse("User-agent: Googlebot\nDisallow: /\n\nUser-agent: *\nDisallow: /admin/\nAllow: /admin/open\nDisallow: /*.pdf$\nCrawl-delay: 2\nSitemap: https://a.jp/sitemap.xml\n", Ua);
+            var r = Robots.Parse("User-agent: Googlebot\nDisallow: /\n\nUser-agent: *\nDisallow: /admin/\nAllow: /admin/open\nDisallow: /*.pdf$\nCrawl-delay: 2\nSitemap: https://a.jp/sitemap.xml\n", Logic.AGENT);
             ok(r.Allowed("/") && !r.Allowed("/admin/x") && r.Allowed("/admin/open/1") && !r.Allowed("/f/a.pdf") && r.Allowed("/f/a.pdf?x"), "robots * の決まり");
             ok(r.Delay == 2 && r.Sitemaps.Count == 1, "robots 間隔・sitemap");
             // A group naming this crawler's UA token overrides the "*" group, even when "*" comes
             // first.
-            var r2 = Robots.Parse("User-agent: *\nDisallow: /\nUser-agent: LormeRa\nAllow: /\n", Ua);
+            var r2 = Robots.Parse("User-agent: *\nDisallow: /\nUser-agent: LormeRa\nAllow: /\n", Logic.AGENT);
             ok(r2.Allowed("/x"), "robots 名前つきが優先");
             // Consecutive User-agent lines share the rules that follow them. Disallow "/p" is a
             // prefix, so it also blocks "/p1".
-            var r3 = Robots.Parse("User-agent: a\nUser-agent: *\nDisallow: /p\n", Ua);
+            var r3 = Robots.Parse("User-agent: a\nUser-agent: *\nDisallow: /p\n", Logic.AGENT);
             ok(!r3.Allowed("/p1"), "robots 2行の UA");
-            ok(Robots.Parse("", Ua).Allowed("/any"), "robots なし");
+            ok(Robots.Parse("", Logic.AGENT).Allowed("/any"), "robots なし");
 
             // 読むページの部品
             var p = new Page { Url = "https://a.jp/dir/", Type = "text/html", Status = 200 };
@@ -73,8 +71,8 @@ namespace LormeRa {
             // Issues come sorted by level from 3 down to 1, so the most urgent is first.
             ok(iss[0].Level == 3 && iss.Last().Level == 1, "急ぎの順");
             ok(iss.First(i => i.Kind.StartsWith("リンク切れ")).Detail.Contains("1か所から"), "リンク元を書く");
-            var long_ = P("https://a.jp/l", new string('あ', 40), new string('い', 140));
-            var il = Logic.Check(new List<Page> { long_ }, 2000);
+            var longPage = P("https://a.jp/l", new string('あ', 40), new string('い', 140));
+            var il = Logic.Check(new List<Page> { longPage }, 2000);
             ok(il.Any(i => i.Kind == "タイトルが長い") && il.Any(i => i.Kind == "説明文が長い"), "長い");
 
             // CSV
@@ -103,7 +101,7 @@ namespace LormeRa {
             // Each check prints OK or NG and keeps running. ng counts the failures for the final
             // exit code.
             int ng = 0, n = 0; Action<bool, string> ok = (pass, w) => { n++; Console.WriteLine((pass ? "OK " : "NG ") + w); if (!pass) ng++; };
-            Logic_(ok);
+            CheckRules(ok);
 
             // 疑似サーバ1つ。robots.txt・リンク切れ・転送・文字コード・画像
             var hits = new List<string>();
@@ -150,7 +148,7 @@ namespace LormeRa {
             var bad = new Page { Url = "http://127.0.0.1:1/" };
             // Port 1 on loopback is expected to refuse the connection, which should give Status 0
             // with an error text instead of an exception.
-            new Crawler().Fetch(bad.Url, false, out bad.Status, out _body, bad);
+            new Crawler().Fetch(bad.Url, false, out bad.Status, out _, bad);
             ok(bad.Status == 0 && bad.Error.Length > 0, "つながらない: " + bad.Error);
             srv.Stop();
             // 書くのは一つだけ
@@ -165,7 +163,6 @@ namespace LormeRa {
         }
 
         // 疑似サーバ
-        private static string _body;
         public static string Serve(List<string> hits, out TcpListener srv) {
             // Port 0 lets the OS pick a free port, so parallel runs never collide. The chosen port
             // is read back from LocalEndpoint.
