@@ -69,7 +69,7 @@ namespace LormeRa
         {
             var mine = new Robots();   // 名指し
             var all = new Robots();    // *
-            bool inMine = false;
+            bool inAgentLines = false;
             var groups = new List<Robots>();
             bool foundMine = false;
             foreach (var raw in (text ?? "").Split('\n'))
@@ -88,15 +88,15 @@ namespace LormeRa
                 {
                     // Consecutive User-agent lines share one group. A User-agent line that follows
                     // rules starts a new group.
-                    if (!inMine) groups.Clear();
+                    if (!inAgentLines) groups.Clear();
                     var ua = v.ToLowerInvariant();
                     if (ua == "*") groups.Add(all);
                     else if (agent.ToLowerInvariant().Contains(ua) && ua.Length > 0) { groups.Add(mine); foundMine = true; }
-                    inMine = true;
+                    inAgentLines = true;
                     continue;
                 }
                 // Any other key ends the run of User-agent lines.
-                inMine = false;
+                inAgentLines = false;
                 foreach (var g in groups)
                 {
                     // An empty Disallow adds no rule, so it blocks nothing.

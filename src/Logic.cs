@@ -94,7 +94,7 @@ namespace LormeRa {
             p.Title = tm.Success ? Text(tm.Groups[1].Value) : "";
 
             foreach (Match m in Regex.Matches(html, @"<meta\b[^>]*>", RO)) {
-                var nm = ((Attr(m.Value, "name") ?? Attr(m.Value, "property") ?? "")).ToLowerInvariant();
+                var nm = (Attr(m.Value, "name") ?? Attr(m.Value, "property") ?? "").ToLowerInvariant();
                 var con = Attr(m.Value, "content") ?? "";
                 if (nm == "description") p.Desc = Regex.Replace(con, @"\s+", " ").Trim();
                 if (nm == "robots" || nm == "googlebot") {

@@ -26,10 +26,9 @@ namespace LormeRa
             string preset = null;
             if (demo != null)
             {
-                System.Net.Sockets.TcpListener l;
                 // The demo server's address gets a trailing slash so the form starts from its
                 // root.
-                preset = SelfTest.Serve(new System.Collections.Generic.List<string>(), out l) + "/";
+                preset = SelfTest.Serve(new System.Collections.Generic.List<string>(), out _) + "/";
             }
             Application.Run(new Main(demo, preset));
             return 0;
